@@ -7,6 +7,18 @@ using ScopeViewApp.Radio;
 
 namespace ScopeViewApp
 {
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            NativeProbe.Initialize();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+
     /// <summary>
     /// Loads SDR DLL folders before any DllImport type is used.
     /// </summary>

@@ -38,8 +38,8 @@ namespace ScopeViewApp.Radio
         public void Configure(double iqSampleRate)
         {
             if (iqSampleRate < 8000) iqSampleRate = 8000;
-            // The decimation factor is rounded, so the audio rate is only near 32 kHz: 2e6 / 63 is
-            // about 31,746 Hz.
+            // The decimation factor is rounded (to even on a tie), so the audio rate is only near
+            // 32 kHz: 2e6 / 62 is about 32,258 Hz.
             _decim = Math.Max(1, (int)Math.Round(iqSampleRate / TargetAudioRate));
             _audioRate = iqSampleRate / _decim;
             _count = 0;

@@ -299,8 +299,8 @@ namespace ScopeViewApp.Radio
         // current hardware-tuned RF in MHz (frequency correction shifts it)
         private double TunedMhz()
         {
-            // Hz times (1 + ppm·1e-6) in MHz: 100,000,000 Hz at +10 ppm gives 100.001 MHz.
-            return _freq * (1e6 + (double)_ppm) * 1e-12;
+            // Hz divided by (1 + ppm·1e-6), in MHz: 100,000,000 Hz at +10 ppm gives 99.999 MHz.
+            return _freq / (1e6 + (double)_ppm);
         }
 
         // gain in tenths of dB -> gain reduction in dB

@@ -135,7 +135,7 @@ namespace ScopeViewApp.Radio
             }
         }
 
-        public void Start(int deviceIndex, double sampleRate, long frequencyHz, IIqConsumer consumer)
+        public unsafe void Start(int deviceIndex, double sampleRate, long frequencyHz, IIqConsumer consumer)
         {
             // A restart releases the previous device, callbacks and handle before anything is
             // reallocated.
