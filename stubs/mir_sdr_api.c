@@ -63,15 +63,8 @@ int mir_sdr_Uninit(void)
 /* Blocks until the next packet of PACKET samples is due. */
 int mir_sdr_ReadPacket(short *xi, short *xq, unsigned int *first, int *gr_changed, int *rf_changed, int *fs_changed)
 {
-    int k;
     if (!mir.inited) return NotInitialised;
-    for (k = 0; k < PACKET; k++)
-    {
-        double i, q;
-        radio_next(&mir.radio, &i, &q);
-        xi[k] = (short)lrint(i * 32767.0);
-        xq[k] = (short)lrint(q * 32767.0);
-    }
+    radio_fill_i16(&mir.radio, xi, xq, PACKET);
     radio_pace(&mir.radio, PACKET);
     *first = mir.first_sample;
     mir.first_sample += PACKET;

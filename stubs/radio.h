@@ -28,18 +28,18 @@ typedef struct
 } radio_t;
 
 /* The LO a dial of dial_hz gives with a correction of ppm parts per million. */
-static double radio_lo(double dial_hz, double ppm)
+static inline double radio_lo(double dial_hz, double ppm)
 {
     return dial_hz * (1.0 + RADIO_XTAL_PPM * 1e-6) / (1.0 + ppm * 1e-6);
 }
 
-static double radio_level(double gain_db)
+static inline double radio_level(double gain_db)
 {
     double a = pow(10.0, (gain_db - RADIO_REF_GAIN_DB) / 20.0);
     return a > RADIO_MAX_LEVEL ? RADIO_MAX_LEVEL : a;
 }
 
-static void radio_start(radio_t *r, double rate)
+static inline void radio_start(radio_t *r, double rate)
 {
     r->rate = rate;
     r->phase = 0.0;
@@ -49,14 +49,14 @@ static void radio_start(radio_t *r, double rate)
     clock_gettime(CLOCK_MONOTONIC, &r->start);
 }
 
-static double radio_noise(radio_t *r)
+static inline double radio_noise(radio_t *r)
 {
     r->seed = r->seed * 1103515245u + 12345u;
     return ((r->seed >> 8) & 0xFFFF) / 32768.0 - 1.0;
 }
 
 /* The next sample at the antenna, mixed down by the LO: i and q in -1..1 of full scale. */
-static void radio_next(radio_t *r, double *i, double *q)
+static inline void radio_next(radio_t *r, double *i, double *q)
 {
     double offset = RADIO_TX_HZ - r->lo_hz;
     double dev = RADIO_DEVIATION_HZ * sin(2.0 * M_PI * RADIO_TONE_HZ * r->t);
@@ -68,8 +68,21 @@ static void radio_next(radio_t *r, double *i, double *q)
     *q = a * sin(r->phase) + n * radio_noise(r);
 }
 
+/* count samples as int16 I and Q, the SDRplay libraries' format. */
+static inline void radio_fill_i16(radio_t *r, short *xi, short *xq, int count)
+{
+    int k;
+    for (k = 0; k < count; k++)
+    {
+        double i, q;
+        radio_next(r, &i, &q);
+        xi[k] = (short)lrint(i * 32767.0);
+        xq[k] = (short)lrint(q * 32767.0);
+    }
+}
+
 /* Sleeps until count more samples are due at the real rate. */
-static void radio_pace(radio_t *r, int count)
+static inline void radio_pace(radio_t *r, int count)
 {
     struct timespec now, due;
     double secs;

@@ -112,14 +112,7 @@ static void *stream(void *arg)
     (void)arg;
     while (rsp.running)
     {
-        int k;
-        for (k = 0; k < BLOCK; k++)
-        {
-            double i, q;
-            radio_next(&rsp.radio, &i, &q);
-            xi[k] = (short)lrint(i * 32767.0);
-            xq[k] = (short)lrint(q * 32767.0);
-        }
+        radio_fill_i16(&rsp.radio, xi, xq, BLOCK);
         radio_pace(&rsp.radio, BLOCK);
         if (rsp.running) rsp.cb.StreamACbFn(xi, xq, NULL, BLOCK, reset, rsp.ctx);
         reset = 0;
