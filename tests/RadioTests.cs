@@ -141,7 +141,6 @@ public class RadioTests : IDisposable
     public void MirSdrRestartsAcrossABandEdgeAndItsAgcLowersAStrongLevel()
     {
         Start(new MirSdrSource(), 2000000, 419999000);
-        Thread.Sleep(300);
         _engine.Source.GainTenthsDb = 400;
         _engine.Source.CenterFrequencyHz = (long)TxHz;
         Assert.True(PeakNear(Offset(TxHz, 0)), "peak at " + PeakOffset());
