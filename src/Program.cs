@@ -48,16 +48,16 @@ namespace ScopeViewApp
             var found = new List<string>();
             string[] dirs = BuildSearchDirs();
 
-            RtlFolder = FindFolderWith(dirs, "rtlsdr.dll", "librtlsdr.dll");
+            RtlFolder = FindFolderWith(dirs, "rtlsdr.dll");
             if (!string.IsNullOrEmpty(RtlFolder))
             {
                 // The USB and pthread runtimes must be in the process before rtlsdr.dll is loaded,
                 // or its own imports fail to resolve. Any that are missing from the folder are
                 // skipped silently.
                 LoadSiblings(RtlFolder, "libusb-1.0.dll", "libusb-1.0-0.dll", "pthreadVC2.dll", "pthreadGC2.dll");
-                // The import name is "rtlsdr", so either file name is accepted and loaded by full
-                // path. RtlReady is true only if LoadLibrary returned a handle.
-                RtlReady = LoadFromFolder(RtlFolder, "rtlsdr.dll") || LoadFromFolder(RtlFolder, "librtlsdr.dll");
+                // The import name is "rtlsdr", which only a module named rtlsdr.dll answers, so that
+                // file is loaded by full path. RtlReady is true only if LoadLibrary returned a handle.
+                RtlReady = LoadFromFolder(RtlFolder, "rtlsdr.dll");
                 if (RtlReady)
                 {
                     // Only the RTL folder becomes the DLL directory, so dependencies loaded later
@@ -189,8 +189,8 @@ namespace ScopeViewApp
         }
 
         /// <summary>
-        /// Folder order wins over name order. A folder early in the list that holds only
-        /// librtlsdr.dll beats a later one holding rtlsdr.dll.
+        /// Folder order wins over name order: the first folder holding any of the names is
+        /// returned.
         /// </summary>
         static string FindFolderWith(string[] dirs, params string[] names)
         {

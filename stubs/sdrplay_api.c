@@ -64,7 +64,6 @@ static void retune(void)
 }
 
 int sdrplay_api_Open(void) { return Success; }
-int sdrplay_api_Close(void) { return Success; }
 int sdrplay_api_ApiVersion(float *ver) { *ver = 3.07f; return Success; }
 int sdrplay_api_LockDeviceApi(void) { return Success; }
 int sdrplay_api_UnlockDeviceApi(void) { return Success; }
@@ -141,6 +140,13 @@ int sdrplay_api_Uninit(void *dev)
     if (dev != &rsp || !rsp.running) return Fail;
     rsp.running = 0;
     pthread_join(rsp.thread, NULL);
+    return Success;
+}
+
+/* Closing the API ends the session of a device still streaming. */
+int sdrplay_api_Close(void)
+{
+    if (rsp.running) { rsp.running = 0; pthread_join(rsp.thread, NULL); }
     return Success;
 }
 

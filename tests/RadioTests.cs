@@ -120,8 +120,10 @@ public class RadioTests : IDisposable
     {
         Start(Create(kind), RateOf(kind), (long)TxHz);
         Assert.True(PeakNear(Offset(TxHz, 0)));
+        // Another instance of the kind, disposed, leaves this stream running.
+        Create(kind).Dispose();
         _engine.Source.FrequencyCorrectionPpm = 12;
-        Assert.True(Until(() => Array.IndexOf(_db, _db.Max()) == SpectrumAnalyzer.Size / 2));
+        Assert.True(Until(() => Array.IndexOf(_db, _db.Max()) == SpectrumAnalyzer.Size / 2 && Math.Abs(PeakOffset() - Offset(TxHz, 0)) > 1000));
     }
 
     [Fact]

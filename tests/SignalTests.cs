@@ -107,6 +107,20 @@ public unsafe class SignalTests
         Tone(204800, 500, NoMod, Full, out i, out q);
         Assert.Equal(2000, ToneHz(DemodI16(DemodMode.Usb, false, i, q)));
         Assert.Equal(1000, ToneHz(DemodI16(DemodMode.Lsb, false, i, q)));
+
+        // Twenty seconds on, the shifted carrier is as loud as in the first second.
+        var d = new IqDemodulator { Mode = DemodMode.Usb };
+        d.Configure(Rate);
+        short[] carrier = Enumerable.Repeat((short)16000, (int)Rate).ToArray(), zero = new short[(int)Rate];
+        var dst = new float[2 * (int)Rate];
+        double first = 0, last = 0;
+        fixed (short* pi = carrier) fixed (short* pq = zero) fixed (float* p = dst)
+            for (int second = 0; second < 20; second++)
+            {
+                last = Rms(dst.Take(d.ProcessI16(pi, pq, carrier.Length, p, dst.Length)).ToArray());
+                if (second == 0) first = last;
+            }
+        Assert.InRange(last / first, 0.95, 1.05);
     }
 
     [Fact]

@@ -111,8 +111,11 @@ namespace ScopeViewApp.Radio
                 // mix to baseband: multiply by the complex oscillator, keep IQ
                 float nr = _ncoRe * _ncoStepRe - _ncoIm * _ncoStepIm;
                 float ni = _ncoRe * _ncoStepIm + _ncoIm * _ncoStepRe;
-                // The oscillator is rotated by repeated multiplication without renormalization, so
-                // its magnitude can drift slowly in float.
+                // The oscillator is rotated by repeated multiplication, so each step pulls its
+                // magnitude back to 1 (first-order), or float rounding would let it drift.
+                float g = 1.5f - 0.5f * (nr * nr + ni * ni);
+                nr *= g;
+                ni *= g;
                 _ncoRe = nr;
                 _ncoIm = ni;
                 float m = i * nr - q * ni;

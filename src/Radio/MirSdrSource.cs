@@ -80,11 +80,12 @@ namespace ScopeViewApp.Radio
             set
             {
                 _gainTenths = value;
-                _gr = GainReductionOf(_gainTenths);
-                // While AGC is on, a manual gain only updates _gr, and the AGC adjusts from there.
-                if (_running && !_agc)
+                // _gr is written under _sync, as the AGC on the worker thread writes it.
+                lock (_sync)
                 {
-                    lock (_sync) { MirSdrNative.SetGr(_gr, 1, 0); }
+                    _gr = GainReductionOf(_gainTenths);
+                    // While AGC is on, a manual gain only updates _gr, and the AGC adjusts from there.
+                    if (_running && !_agc) MirSdrNative.SetGr(_gr, 1, 0);
                 }
             }
         }
@@ -164,12 +165,12 @@ namespace ScopeViewApp.Radio
             _running = false;
             Thread w = _worker;
             // The join is bounded at 2 s; a worker still stuck in ReadPacket is abandoned and
-            // Uninit runs anyway.
+            // Uninit runs anyway, but only if this instance opened the hardware.
             if (w != null && w.IsAlive) w.Join(2000);
             _worker = null;
             lock (ApiGate)
             {
-                try { MirSdrNative.Uninit(); } catch { }
+                if (_band >= 0) try { MirSdrNative.Uninit(); } catch { }
             }
             _consumer = null;
             _band = -1;
@@ -286,14 +287,17 @@ namespace ScopeViewApp.Radio
             // by 10 dB.
             int dB = (int)Math.Round(10.0 * Math.Log10(mean / 1e-3));
             if (dB == 0) return;
-            int g = _gr + dB;
-            if (g < 20) g = 20;
-            if (g > 59) g = 59;
-            if (g == _gr) return;
-            _gr = g;
-            // The driver gets the relative step dB, while _gr holds the clamped absolute value;
-            // near the limits the two can differ.
-            lock (_sync) { MirSdrNative.SetGr(dB, 0, 0); }   // relative step
+            lock (_sync)
+            {
+                int g = _gr + dB;
+                if (g < 20) g = 20;
+                if (g > 59) g = 59;
+                if (g == _gr) return;
+                // The driver gets the relative step, clamped as _gr is, so the two stay in step
+                // near the limits.
+                MirSdrNative.SetGr(g - _gr, 0, 0);   // relative step
+                _gr = g;
+            }
         }
 
         // current hardware-tuned RF in MHz (frequency correction shifts it)

@@ -42,12 +42,15 @@ namespace ScopeViewApp.Radio
             set
             {
                 // The demodulator is reconfigured only while a source exists; otherwise Start
-                // configures it.
-                _demod.Mode = value;
-                if (_source != null)
+                // configures it. The lock keeps the source thread out of it meanwhile.
+                lock (_sync)
                 {
-                    _demod.Configure(_source.SampleRate);
-                    _panel.SampleRate = _demod.AudioRate;
+                    _demod.Mode = value;
+                    if (_source != null)
+                    {
+                        _demod.Configure(_source.SampleRate);
+                        _panel.SampleRate = _demod.AudioRate;
+                    }
                 }
             }
         }

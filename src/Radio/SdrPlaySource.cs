@@ -13,10 +13,12 @@ namespace ScopeViewApp.Radio
         private readonly object _sync = new object();
         /// <summary>
         /// Shared by every instance, because opening and closing the API are process-wide; _apiOpen
-        /// is read and written only while this gate is held.
+        /// and _sessions (the instances holding a selected device) are read and written only while
+        /// this gate is held.
         /// </summary>
         private static readonly object ApiGate = new object();
         private static bool _apiOpen;
+        private static int _sessions;
 
         private const int Success = 0;
         private const int HwRspDuo = 3;
@@ -181,6 +183,7 @@ namespace ScopeViewApp.Radio
                 SdrPlayNative.UnlockDeviceApi();
                 Check(err, "SelectDevice");
                 _selected = true;
+                _sessions++;
 
                 // pointer layout for device's default channel
                 IntPtr pp;
@@ -242,10 +245,11 @@ namespace ScopeViewApp.Radio
                 {
                     try { SdrPlayNative.ReleaseDevice(ref _device); } catch { }
                     _selected = false;
+                    _sessions--;
                 }
                 // Closes even an API that ListDevices did not open, since a session holds the API
-                // open until here.
-                TryCloseApi();
+                // open until here, but only once no other instance holds a device.
+                if (_sessions == 0) TryCloseApi();
             }
             if (_self.IsAllocated) _self.Free();
             _consumer = null;

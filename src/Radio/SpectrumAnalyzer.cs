@@ -123,10 +123,11 @@ namespace ScopeViewApp.Radio
             // An odd trailing byte is ignored because n = length / 2 pairs.
             if (!Enabled || src == null || length < 2) return;
             int n = length / 2;
-            int dec = Decimation;
             int performed = 0;
             lock (_sync)
             {
+                // Read under the lock, so a zoom change cannot reset the block between the two.
+                int dec = Decimation;
                 // At most two FFTs per call, so a large buffer cannot hold the lock for long; the
                 // rest of the buffer is not analysed.
                 for (int i = 0; i < n && performed < 2; i++)
@@ -155,10 +156,10 @@ namespace ScopeViewApp.Radio
         public unsafe void AddI16(short* xi, short* xq, int count)
         {
             if (!Enabled || xi == null || xq == null || count <= 0) return;
-            int dec = Decimation;
             int performed = 0;
             lock (_sync)
             {
+                int dec = Decimation;
                 // Same two-FFT limit per call as AddU8.
                 for (int i = 0; i < count && performed < 2; i++)
                 {
