@@ -20,7 +20,7 @@ namespace ScopeViewApp.Radio
         public const int UpdateTunerGr = 0x00008000;
         public const int UpdateTunerFrf = 0x00020000;
         public const int UpdateCtrlAgc = 0x01000000;
-        public const int UpdateCtrlOverloadAck = 0x04000000;
+        public const int UpdateCtrlOverloadMsgAck = 0x04000000;
         public const int AgcDisable = 0;
         public const int Agc50Hz = 2;
         public const int Bw1536 = 1536;

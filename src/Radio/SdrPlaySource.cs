@@ -20,18 +20,10 @@ namespace ScopeViewApp.Radio
         private static bool _apiOpen;
         private static int _sessions;
 
-        private const int Success = 0;
-        private const int HwRspDuo = 3;
         private const int TunerNeither = 0;
-        private const int TunerA = 1;
         private const int TunerB = 2;
         private const int RspDuoSingleTuner = 1;
         private const int EventPowerOverloadChange = 1;
-        private const int UpdateDevPpm = 0x00000002;
-        private const int UpdateTunerGr = 0x00008000;
-        private const int UpdateTunerFrf = 0x00020000;
-        private const int UpdateCtrlAgc = 0x01000000;
-        private const int UpdateCtrlOverloadMsgAck = 0x04000000;
 
         // field offsets in sdrplay_api_DevParamsT and sdrplay_api_RxChannelParamsT
         private const int OffPpm = 0;
@@ -114,11 +106,11 @@ namespace ScopeViewApp.Radio
                     // GetDevices runs under the device-API lock; the lock is released before err
                     // is checked, so every path that returns afterwards has already unlocked.
                     SdrPlayNative.LockDeviceApi();
-                    SdrPlayNative.DeviceT[] devs = new SdrPlayNative.DeviceT[16];
+                    SdrPlayNative.DeviceT[] devs = new SdrPlayNative.DeviceT[SdrPlayNative.MaxDevices];
                     uint n;
                     int err = SdrPlayNative.GetDevices(devs, out n, (uint)devs.Length);
                     SdrPlayNative.UnlockDeviceApi();
-                    if (err != Success || n == 0) return new RadioDeviceInfo[0];
+                    if (err != SdrPlayNative.Success || n == 0) return new RadioDeviceInfo[0];
                     RadioDeviceInfo[] infos = new RadioDeviceInfo[(int)n];
                     for (int i = 0; i < (int)n; i++)
                     {
@@ -162,9 +154,9 @@ namespace ScopeViewApp.Radio
                 EnsureApiOpen(ref openedHere);
                 Check(SdrPlayNative.LockDeviceApi(), "LockDeviceApi");
 
-                SdrPlayNative.DeviceT[] devs = new SdrPlayNative.DeviceT[16];
+                SdrPlayNative.DeviceT[] devs = new SdrPlayNative.DeviceT[SdrPlayNative.MaxDevices];
                 uint n;
-                if (SdrPlayNative.GetDevices(devs, out n, (uint)devs.Length) != Success || n == 0
+                if (SdrPlayNative.GetDevices(devs, out n, (uint)devs.Length) != SdrPlayNative.Success || n == 0
                     || deviceIndex < 0 || deviceIndex >= (int)n)
                 {
                     // The device-API lock must be released before the throw, otherwise later
@@ -174,9 +166,9 @@ namespace ScopeViewApp.Radio
                 }
                 _device = devs[deviceIndex];
                 // RSPduo in single-tuner mode
-                if (_device.hwVer == HwRspDuo)
+                if (_device.hwVer == SdrPlayNative.RspDuo)
                 {
-                    _device.tuner = TunerA;
+                    _device.tuner = SdrPlayNative.TunerA;
                     _device.rspDuoMode = RspDuoSingleTuner;
                 }
                 int err = SdrPlayNative.SelectDevice(ref _device);
@@ -213,9 +205,9 @@ namespace ScopeViewApp.Radio
                 if (_rxChannel != IntPtr.Zero)
                 {
                     // 1.536 MHz analog bandwidth, zero IF
-                    Marshal.WriteInt32(_rxChannel, OffBwType, 1536); // 1.536 MHz
-                    Marshal.WriteInt32(_rxChannel, OffIfType, 0);
-                    WriteDouble(_rxChannel, OffRfHz, (double)frequencyHz);
+                    Marshal.WriteInt32(_rxChannel, OffBwType, SdrPlayNative.Bw1536);
+                    Marshal.WriteInt32(_rxChannel, OffIfType, SdrPlayNative.IfZero);
+                    WriteDouble(_rxChannel, OffRfHz, frequencyHz);
                     WriteGainFields();
                 }
 
@@ -268,8 +260,8 @@ namespace ScopeViewApp.Radio
                 if (!_inited || _devParams == IntPtr.Zero) return;
                 WriteDouble(_devParams, OffPpm, _ppm);
                 // TunerNeither is mapped to tuner A, because Update needs a concrete tuner.
-                int tuner = _device.tuner == TunerNeither ? TunerA : _device.tuner;
-                SdrPlayNative.Update(_device.dev, tuner, UpdateDevPpm, 0);
+                int tuner = _device.tuner == TunerNeither ? SdrPlayNative.TunerA : _device.tuner;
+                SdrPlayNative.Update(_device.dev, tuner, SdrPlayNative.UpdateDevPpm, 0);
             }
         }
 
@@ -278,8 +270,8 @@ namespace ScopeViewApp.Radio
             lock (ApiGate)
             {
                 if (!_inited || _rxChannel == IntPtr.Zero) return;
-                WriteDouble(_rxChannel, OffRfHz, (double)_freq);
-                SdrPlayNative.Update(_device.dev, _device.tuner == TunerNeither ? TunerA : _device.tuner, UpdateTunerFrf, 0);
+                WriteDouble(_rxChannel, OffRfHz, _freq);
+                SdrPlayNative.Update(_device.dev, _device.tuner == TunerNeither ? SdrPlayNative.TunerA : _device.tuner, SdrPlayNative.UpdateTunerFrf, 0);
             }
         }
 
@@ -289,11 +281,11 @@ namespace ScopeViewApp.Radio
             {
                 if (!_inited || _rxChannel == IntPtr.Zero) return;
                 WriteGainFields();
-                int tuner = _device.tuner == TunerNeither ? TunerA : _device.tuner;
-                SdrPlayNative.Update(_device.dev, tuner, UpdateTunerGr, 0);
+                int tuner = _device.tuner == TunerNeither ? SdrPlayNative.TunerA : _device.tuner;
+                SdrPlayNative.Update(_device.dev, tuner, SdrPlayNative.UpdateTunerGr, 0);
                 // Gain reduction and the AGC mode are separate update flags, so both are sent
                 // after every gain or AGC change.
-                SdrPlayNative.Update(_device.dev, tuner, UpdateCtrlAgc, 0);
+                SdrPlayNative.Update(_device.dev, tuner, SdrPlayNative.UpdateCtrlAgc, 0);
             }
         }
 
@@ -308,7 +300,7 @@ namespace ScopeViewApp.Radio
             Marshal.WriteByte(_rxChannel, OffLnaState, 0);
             // AGC enable field of the control parameters (0 = off, 2 = on)
             const int agcOffset = 80;
-            Marshal.WriteInt32(_rxChannel, agcOffset, _agc ? 2 : 0);
+            Marshal.WriteInt32(_rxChannel, agcOffset, _agc ? SdrPlayNative.Agc50Hz : SdrPlayNative.AgcDisable);
         }
 
         // ---------------- callbacks (API worker thread) ----------------
@@ -327,7 +319,7 @@ namespace ScopeViewApp.Radio
         {
             // Null buffers, empty blocks, or a context that was never set all drop the block
             // quietly.
-            if (ctx == IntPtr.Zero || (IntPtr)xi == IntPtr.Zero || (IntPtr)xq == IntPtr.Zero || numSamples == 0) return;
+            if (ctx == IntPtr.Zero || xi == null || xq == null || numSamples == 0) return;
             GCHandle h = GCHandle.FromIntPtr(ctx);
             if (!h.IsAllocated) return;
             SdrPlaySource s = h.Target as SdrPlaySource;
@@ -347,8 +339,8 @@ namespace ScopeViewApp.Radio
             SdrPlaySource s = h.Target as SdrPlaySource;
             if (s == null || s._device.dev == IntPtr.Zero) return;
             // acknowledge the power-overload message
-            SdrPlayNative.Update(s._device.dev, tuner == TunerNeither ? TunerA : tuner,
-                UpdateCtrlOverloadMsgAck, 0);
+            SdrPlayNative.Update(s._device.dev, tuner == TunerNeither ? SdrPlayNative.TunerA : tuner,
+                SdrPlayNative.UpdateCtrlOverloadMsgAck, 0);
         }
 
         private static void EnsureApiOpen(ref bool openedHere)
@@ -368,7 +360,7 @@ namespace ScopeViewApp.Radio
 
         private static void Check(int err, string what)
         {
-            if (err != Success)
+            if (err != SdrPlayNative.Success)
                 throw new InvalidOperationException("SDRplay " + what + " 失败: " + SdrPlayNative.GetErrorString(err));
         }
 
