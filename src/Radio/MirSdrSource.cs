@@ -16,7 +16,6 @@ namespace ScopeViewApp.Radio
         /// </summary>
         private static readonly object ApiGate = new object();
 
-        private const int Success = 0;
         private const int LoParamId = 101;
 
         // upper band edges in MHz; a change of band needs a library restart
@@ -122,7 +121,7 @@ namespace ScopeViewApp.Radio
                 RadioDeviceInfo info = new RadioDeviceInfo();
                 info.Kind = RadioKind.SdrPlayMir;
                 info.Index = 0;
-                info.Name = err == Success
+                info.Name = err == MirSdrNative.Success
                     ? string.Format("SDRplay RSP  [mir_sdr_api / 17xx]  v{0:0.00}", apiVer)
                     : "SDRplay RSP  [mir_sdr_api / 17xx]";
                 return new RadioDeviceInfo[] { info };
@@ -184,8 +183,8 @@ namespace ScopeViewApp.Radio
             {
                 ApplyLo(TunedMhz());
                 int samplesPerPacket;
-                int err = MirSdrNative.Init(_gr, _sampleRate / 1e6, TunedMhz(), BandwidthOf(_sampleRate), 0, out samplesPerPacket);
-                if (err != Success)
+                int err = MirSdrNative.Init(_gr, _sampleRate / 1e6, TunedMhz(), BandwidthOf(_sampleRate), MirSdrNative.IfZero, out samplesPerPacket);
+                if (err != MirSdrNative.Success)
                     throw new InvalidOperationException("mir_sdr_Init 失败 (" + err + ")。请确认已安装旧版 Mirics/SDRplay API（17xx 插件用的 mir_sdr_api.dll），且设备未被 sdrplay_api 服务占用。");
 
                 MirSdrNative.SetDcMode(1, 0);
@@ -246,11 +245,11 @@ namespace ScopeViewApp.Radio
                         fixed (short* pq = _qBuf)
                         {
                             err = MirSdrNative.ReadPacket(pi, pq, out firstSample, out grChanged, out rfChanged, out fsChanged);
-                            if (err == Success && _running && _consumer != null)
+                            if (err == MirSdrNative.Success && _running && _consumer != null)
                                 _consumer.PushI16(pi, pq, n);
                         }
                     }
-                    if (err != Success)
+                    if (err != MirSdrNative.Success)
                     {
                         Thread.Sleep(5);
                     }
@@ -274,7 +273,7 @@ namespace ScopeViewApp.Radio
                 double a = bi[k], b = bq[k];
                 p += a * a + b * b;
             }
-            p /= (double)m * 32768.0 * 32768.0;   // mean power, 0..1 (0 dBFS)
+            p /= m * 32768.0 * 32768.0;   // mean power, 0..1 (0 dBFS)
             _pwrSum += p;
             _pwrN++;
             if (_pwrN < 400) return;              // measure over 400 packets
@@ -304,7 +303,7 @@ namespace ScopeViewApp.Radio
         private double TunedMhz()
         {
             // Hz divided by (1 + ppm·1e-6), in MHz: 100,000,000 Hz at +10 ppm gives 99.999 MHz.
-            return _freq / (1e6 + (double)_ppm);
+            return _freq / (1e6 + _ppm);
         }
 
         // gain in tenths of dB -> gain reduction in dB
@@ -320,12 +319,12 @@ namespace ScopeViewApp.Radio
 
         private static int BandwidthOf(double sampleRate)
         {
-            if (sampleRate >= 7.5e6) return 8000;
-            if (sampleRate >= 6.5e6) return 7000;
-            if (sampleRate >= 5.5e6) return 6000;
-            if (sampleRate >= 4.5e6) return 5000;
+            if (sampleRate >= 7.5e6) return MirSdrNative.Bw8000;
+            if (sampleRate >= 6.5e6) return MirSdrNative.Bw7000;
+            if (sampleRate >= 5.5e6) return MirSdrNative.Bw6000;
+            if (sampleRate >= 4.5e6) return MirSdrNative.Bw5000;
             // otherwise 1.536 MHz
-            return 1536;
+            return MirSdrNative.Bw1536;
         }
 
         private static int BandOfMhz(double mhz)
