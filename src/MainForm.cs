@@ -103,7 +103,7 @@ namespace ScopeViewApp
             RefreshDevices();
 
             _freqTimer.Interval = 250;
-            _freqTimer.Tick += (_, __2) => RefreshFrequencyWindow();
+            _freqTimer.Tick += (_, __) => RefreshFrequencyWindow();
             _freqTimer.Start();
 
             FormClosing += OnFormClosing;
@@ -196,12 +196,11 @@ namespace ScopeViewApp
             row2.Controls.Add(_agcBox);
             x2 += 52;
 
-            var lblGain = new Label();
-            _gainLbl = lblGain;
-            lblGain.Text = "Gain";
-            lblGain.AutoSize = true;
-            lblGain.Location = new Point(x2, 2);
-            row2.Controls.Add(lblGain);
+            _gainLbl = new Label();
+            _gainLbl.Text = "Gain";
+            _gainLbl.AutoSize = true;
+            _gainLbl.Location = new Point(x2, 2);
+            row2.Controls.Add(_gainLbl);
 
             _gainBar.Location = new Point(x2, 16);
             _gainBar.Size = new Size(220, 32);

@@ -183,18 +183,18 @@ namespace ScopeViewApp.Radio
                 // A count of 0 gives an empty array. Each name carries its index, and the product
                 // and serial replace the plain name only when the product string is non-empty.
                 var list = new RadioDeviceInfo[count];
-                var sb1 = new StringBuilder(256);
-                var sb2 = new StringBuilder(256);
-                var sb3 = new StringBuilder(256);
+                var manufacturerText = new StringBuilder(256);
+                var productText = new StringBuilder(256);
+                var serialText = new StringBuilder(256);
                 for (uint i = 0; i < count; i++)
                 {
-                    sb1.Length = 0; sb2.Length = 0; sb3.Length = 0;
+                    manufacturerText.Length = 0; productText.Length = 0; serialText.Length = 0;
                     string baseName = RtlSdrNative.GetDeviceName(i);
                     try
                     {
-                        RtlSdrNative.GetUsbStrings(i, sb1, sb2, sb3);
-                        string product = sb2.ToString();
-                        string serial = sb3.ToString();
+                        RtlSdrNative.GetUsbStrings(i, manufacturerText, productText, serialText);
+                        string product = productText.ToString();
+                        string serial = serialText.ToString();
                         if (!string.IsNullOrEmpty(product))
                         {
                             baseName = product;

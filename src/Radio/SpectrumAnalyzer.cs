@@ -133,8 +133,8 @@ namespace ScopeViewApp.Radio
                 for (int i = 0; i < n && performed < 2; i++)
                 {
                     // 127.4 is taken as zero and 1/128 scales to about ±1.
-                    _accI += ((float)src[i * 2] - 127.4f) * (1f / 128f);
-                    _accQ += ((float)src[i * 2 + 1] - 127.4f) * (1f / 128f);
+                    _accI += (src[i * 2] - 127.4f) * (1f / 128f);
+                    _accQ += (src[i * 2 + 1] - 127.4f) * (1f / 128f);
                     // Accumulate until a decimation group of dec samples is complete; the average
                     // is the kept sample.
                     if (++_decimCount < dec) continue;
